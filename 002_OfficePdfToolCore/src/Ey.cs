@@ -91,7 +91,7 @@ namespace OfficePdfTool.Core
             // and the final imposed PDF, including a FontPreflight-failed-but-written one.
             (Request.Layout == PowerPointLayout.Slides ||
              (Imposition is { ImpositionSucceeded: true, PdfCreated: true } &&
-              Imposition.Failure is ImpositionFailure.None or ImpositionFailure.FontPreflight &&
+              Imposition.Failure is ImpositionFailure.None or ImpositionFailure.PreflightFailure &&
               FinalPages != null));
     }
 }

@@ -57,7 +57,7 @@ public sealed class PowerPointConversionService
 
         // Checked before any work directory exists, so a misconfigured service fails without
         // touching the file system.
-        if (request.Layout != PowerPointLayout.Preserve && _imposition is null)
+        if (request.Layout != PowerPointLayout.Slides && _imposition is null)
             return new(
                 request,
                 null,
@@ -422,7 +422,7 @@ public sealed class PowerPointConversionService
         IProgress<ConversionStage>? progress)
     {
         imposed = null;
-        if (request.Layout == PowerPointLayout.Preserve)
+        if (request.Layout == PowerPointLayout.Slides)
             return nativePdf;
 
         var layout = request.Layout == PowerPointLayout.A4TwoUp
@@ -431,19 +431,18 @@ public sealed class PowerPointConversionService
         progress?.Report(request.Layout == PowerPointLayout.A4TwoUp
             ? ConversionStage.ComposingTwoUp
             : ConversionStage.ComposingFourUp);
-        // Repair is off because font repair runs later on this output, and Overwrite is off so a
-        // stale file is never reused silently.
+        // Fonts are not repaired here because font repair runs later on this output, and Overwrite
+        // is off so a stale file is never reused silently.
         imposed = _imposition!.Impose(new ImpositionRequest(
             nativePdf,
             imposedPdf,
             layout,
-            Repair: false,
             Overwrite: false));
         warnings.AddRange(imposed.Warnings);
         if (!imposed.ImpositionSucceeded ||
             !imposed.PdfCreated ||
             (imposed.Failure != ImpositionFailure.None &&
-             imposed.Failure != ImpositionFailure.FontPreflight))
+             imposed.Failure != ImpositionFailure.PreflightFailure))
             throw new InvalidDataException(
                 "Imposition failed: " + string.Join("; ", imposed.Errors));
         return imposedPdf;

@@ -7,7 +7,7 @@ public sealed class StrictFontPreflightPolicy
         var blockingErrors = new List<string>(scan.Errors);
         var evaluated = new List<FontInspectionResult>();
         // Only errors from the scan, errors already on a font, or a missing page block; the Type 3
-        // and embedding errors added below alone give Warning.
+        // and embedding errors added below alone give Fail.
         var blocking = scan.Errors.Count > 0 || scan.Fonts.Any(font => font.Errors.Count > 0);
 
         if (scan.PageCount < 1)
@@ -30,7 +30,7 @@ public sealed class StrictFontPreflightPolicy
         return new PreflightReport(
             scan.Source,
             scan.PageCount,
-            blocking ? PreflightStatus.Blocking : blockingErrors.Count > 0 ? PreflightStatus.Warning : PreflightStatus.Passed,
+            blocking ? PreflightStatus.ProcessingError : blockingErrors.Count > 0 ? PreflightStatus.Fail : PreflightStatus.Pass,
             evaluated.ToArray(),
             scan.Warnings
                 .Concat(scan.Fonts.SelectMany(font => font.Warnings.Select(warning => $"{font.BaseFontName} ({font.ObjectId}): {warning}")))

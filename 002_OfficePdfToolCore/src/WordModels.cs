@@ -51,7 +51,7 @@ public sealed record WordDiagnostics(string? Version = null, string? Build = nul
 public sealed record WordExportResult(
     bool ExportSucceeded,
     bool CleanupSucceeded,
-    ConversionFailure? Failure,
+    ConversionFailure Failure,
     WordDiagnostics Diagnostics,
     IReadOnlyList<string> Errors,
     IReadOnlyList<string> Warnings)

@@ -91,7 +91,7 @@ public sealed record ConversionDisplay(
         result.Request.Layout == PowerPointLayout.Slides
             ? "Not applicable"
             : result.Imposition is { ImpositionSucceeded: true, PdfCreated: true } impositionResult &&
-              impositionResult.Failure is ImpositionFailure.None or ImpositionFailure.PageCountChanged
+              impositionResult.Failure is ImpositionFailure.None or ImpositionFailure.PreflightFailure
                 ? "PASS"
                 : result.Imposition is null ? "Not run" : "FAIL",
         result.Repair,
@@ -147,14 +147,14 @@ public sealed record ConversionDisplay(
             ? "PDF created. Every final font passed strict preflight."
             : failure switch
             {
-                ConversionFailure.PdfAtOutputPath => string.Join(Environment.NewLine, errors)
+                ConversionFailure.InvalidRequest => string.Join(Environment.NewLine, errors)
                     .Replace("Use --overwrite to replace it.",
                         "Select Overwrite existing output to replace it.", StringComparison.Ordinal),
-                ConversionFailure.OfficeStartFailure => "Microsoft Word could not be started. Check that desktop Word is installed and ready. See Details.",
-                ConversionFailure.PowerPointStartFailure => "PowerPoint could not be started. Close any open PowerPoint session and check that desktop PowerPoint is installed and ready. See Details.",
-                ConversionFailure.ExportFailure or ConversionFailure.CleanupFailure =>
+                ConversionFailure.InstallationFailure => "Microsoft Word could not be started. Check that desktop Word is installed and ready. See Details.",
+                ConversionFailure.OfficeStartupFailed => "PowerPoint could not be started. Close any open PowerPoint session and check that desktop PowerPoint is installed and ready. See Details.",
+                ConversionFailure.StageFailure or ConversionFailure.DestinationFailed =>
                     "Office export or cleanup failed. Check for an Office prompt or a protected file. See Details.",
-                ConversionFailure.FontRepairFailure or ConversionFailure.FinalPreflightFailure =>
+                ConversionFailure.FontRepair or ConversionFailure.FinalPreflight or ConversionFailure.Preflight =>
                     pdfCreated
                         ? "Diagnostic PDF created with partial repairs. " +
                           "Strict preflight remains FAIL; this PDF is not publication-ready."
@@ -258,7 +258,7 @@ public sealed record ConversionDisplay(
             foreach (OfficeRepairPass pass in substitution.Passes)
             {
                 foreach (FontRepairEntry entry in pass.Repair.Fonts.Where(
-                    font => font.Disposition == FontRepairDisposition.Failed))
+                    font => font.Disposition == FontRepairDisposition.Rejected))
                 {
                     diagnostics.AppendLine(
                         $"Pass {pass.Number}: {entry.PdfFontName} ({entry.FontObjectId}); " +
@@ -321,8 +321,7 @@ public sealed record ConversionDisplay(
                     // Formatted with the invariant culture; fsType is shown as four hex digits, so
                     // 8 becomes 0x0008.
                     diagnostics.AppendLine(FormattableString.Invariant(
-                        $"OS/2 version: {installed.Os2Version}; " +
-                        $"fsType: 0x{installed.FsType:X4}; SHA256: {installed.Sha256}"));
+                        $"OS/2 version: {installed.Os2Version}; fsType: 0x{installed.FsType:X4}; SHA256: {installed.Sha256}"));
                     diagnostics.AppendLine(
                         FontEmbeddingPermissions.Evaluate(installed.Os2Version, installed.FsType).Description);
                     diagnostics.AppendLine(
@@ -350,7 +349,7 @@ public sealed record ConversionDisplay(
         return new(passed, pdfCreated, input, output,
             exported is null ? "Not run" : exported.Value ? "PASS" : "FAIL", imposition,
             repairSummary,
-            final is null ? "Not run" : final.Status == PreflightStatus.Passed ? "PASS" : "FAIL",
+            final is null ? "Not run" : final.Status == PreflightStatus.Pass ? "PASS" : "FAIL",
             counts, final is null ? "Font diagnostics — no final preflight result" : "Final PDF fonts",
             fonts, message, diagnostics.ToString())
         {
@@ -382,12 +381,12 @@ public sealed record ConversionDisplay(
         string repair = font.IsType3 ? "Unsupported" : own?.Issue switch
         {
             FontRepairIssue.RestrictedLicense => "Restricted",
-            FontRepairIssue.UnsupportedFontProgram => "Unsupported — see reason",
-            FontRepairIssue.InstalledFontNotFound => own.Resolution?.Issue switch
+            FontRepairIssue.Unsupported => "Unsupported — see reason",
+            FontRepairIssue.Resolution => own.Resolution?.Issue switch
             {
-                FontResolutionIssue.NotFound => "Exact installed font not found",
-                FontResolutionIssue.AmbiguousMatch => "Ambiguous exact match",
-                FontResolutionIssue.FontInventoryUnavailable => "Font inventory unreadable",
+                FontResolutionIssue.ExactFontNotFound => "Exact installed font not found",
+                FontResolutionIssue.Ambiguous => "Ambiguous exact match",
+                FontResolutionIssue.IdentityUnavailable => "Font inventory unreadable",
                 _ => "Font resolution failed"
             },
             _ => font.Embedded
@@ -398,7 +397,7 @@ public sealed record ConversionDisplay(
         };
         // Drops the first seven characters of a name classed as a subset, the six-letter tag and
         // the plus sign, so "ABCDEF+Arial" shows as "Arial".
-        string name = FontSubsetNames.Classify(font.BaseFontName) == FontSubsetStatus.Subset
+        string name = FontSubsetNames.Classify(font.BaseFontName) == FontSubsetStatus.Yes
             ? font.BaseFontName[7..]
             : font.BaseFontName;
         // The reason text prefers the repair entry's detail and falls back to the font's

@@ -11,12 +11,12 @@ using OfficePdfTool.Core;
 namespace OfficePdfTool.Gui;
 public sealed record ConversionMode(string Label, PowerPointLayout? Layout)
 {
- public static IReadOnlyList<ConversionMode> PowerPoint{get;}=new[]{new ConversionMode("PowerPoint → Slides PDF",PowerPointLayout.Slides),new ConversionMode("PowerPoint → A4 2-up Portrait",PowerPointLayout.Portrait2Up),new ConversionMode("PowerPoint → A4 4-up Landscape",PowerPointLayout.Landscape4Up)};
+ public static IReadOnlyList<ConversionMode> PowerPoint{get;}=new[]{new ConversionMode("PowerPoint → Slides PDF",PowerPointLayout.Slides),new ConversionMode("PowerPoint → A4 2-up Portrait",PowerPointLayout.A4TwoUp),new ConversionMode("PowerPoint → A4 4-up Landscape",PowerPointLayout.A4FourUp)};
  public static ConversionMode Word{get;}=new("Word → PDF",null);
  public static IReadOnlyList<ConversionMode> ForInput(string input)=>Path.GetExtension(input).ToLowerInvariant() switch{".docx"=>new[]{Word},".pptx"=>PowerPoint,_=>Array.Empty<ConversionMode>()};
  /// <summary>
  /// Empty input or a null mode gives an empty path; deck.pptx in the 4-up mode becomes deck-4up.pdf
  /// in the same folder, and the slides and Word modes add no suffix.
  /// </summary>
- public static string SuggestOutput(string input,ConversionMode mode)=>string.IsNullOrWhiteSpace(input)||mode is null?"":Path.Combine(Path.GetDirectoryName(input)??"",Path.GetFileNameWithoutExtension(input)+(mode.Layout==PowerPointLayout.Portrait2Up?"-2up":mode.Layout==PowerPointLayout.Landscape4Up?"-4up":"")+".pdf");
+ public static string SuggestOutput(string input,ConversionMode mode)=>string.IsNullOrWhiteSpace(input)||mode is null?"":Path.Combine(Path.GetDirectoryName(input)??"",Path.GetFileNameWithoutExtension(input)+(mode.Layout==PowerPointLayout.A4TwoUp?"-2up":mode.Layout==PowerPointLayout.A4FourUp?"-4up":"")+".pdf");
 }

@@ -96,7 +96,7 @@ internal sealed class PowerPointComSession : IPowerPointSession
         return OpenPresentation(input, readOnly: true);
     }
 
-    public (PresentationInfo Info, IReadOnlyList<FontSubstitutionUsage> Usage) OpenAndSubstitute(string input, IReadOnlyList<FontSubstitutionCandidate> fonts)
+    public (PresentationInfo Presentation, IReadOnlyList<FontSubstitutionUsage> Substitutions) OpenAndSubstitute(string input, IReadOnlyList<FontSubstitutionCandidate> fonts)
     {
         TemporaryOfficeCopy.Validate(input);
         IReadOnlyList<FontSubstitutionUsage> metafileUsage = PowerPointMetafileSubstitution.Apply(input, fonts, warnings);

@@ -25,7 +25,7 @@ namespace OfficePdfTool.Office
             {
                 if (!masters.TryGetValue(key, out var owner_value))
                 {
-                    owner_value = (owner, []);
+                    owner_value = (owner, new List<int>());
                 }
                 owner_value.Pages.Add(slide);
                 masters[key] = owner_value;
@@ -34,7 +34,7 @@ namespace OfficePdfTool.Office
             {
                 using var synchronization2 = new ComObjects();
                 var slide = synchronization2.Hold(slides[slideIndex]);
-                Shapes(synchronization2.Hold(slide.Shapes), [slideIndex], "Slide shapes", candidates, usage, false, 0);
+                Shapes(synchronization2.Hold(slide.Shapes), new[] { slideIndex }, "Slide shapes", candidates, usage, false, 0);
                 if ((int)slide.DisplayMasterShapes != 0)
                 {
                     // Master and layout are held by the outer scope, not the per-slide one,

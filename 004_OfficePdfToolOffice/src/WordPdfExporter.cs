@@ -68,18 +68,18 @@ public sealed class WordPdfExporter : IWordPdfExporter {
             session = createSession(process);
             diagnostics = session.Start();
             stage = "opening the DOCX read-only";
-            request.Progress?.Report(ConversionStage.DocumentOpening);
+            request.Progress?.Report(ConversionStage.Opening);
             // Substitution requires a validated temporary copy, because it rewrites the file.
             // Without substitutions the input is opened as is.
             if (request.Substitutions.Count == 0) session.Open(request.InputPath);
             else {
                 stage = "replacing unresolved fonts in the temporary DOCX copy";
-                request.Progress?.Report(ConversionStage.FontFallback);
+                request.Progress?.Report(ConversionStage.SubstitutingFonts);
                 TemporaryOfficeCopy.Validate(request.InputPath);
                 substitutions = session.OpenAndSubstitute(request.InputPath, request.Substitutions);
             }
             stage = "exporting the document to PDF";
-            request.Progress?.Report(ConversionStage.PdfExport);
+            request.Progress?.Report(ConversionStage.Exporting);
             session.Export(request.OutputPath);
             // Export success is set before the page count is read, so a failed count still reports
             // the PDF as exported.

@@ -91,7 +91,7 @@ public sealed class PdfImpositionService(IPdfPreflightService preflight) : IPdfI
             // blocked while preflight and import read it.
             using var source = new FileStream(request.InputPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             sourceReport = preflight.Inspect(request.InputPath);
-            if (sourceReport.Status == PreflightStatus.Failed)
+            if (sourceReport.Status == PreflightStatus.ProcessingError)
                 throw new InvalidDataException("Source PDF preflight could not complete: " + string.Join("; ", sourceReport.Errors));
             warnings.AddRange(sourceReport.Warnings);
 
@@ -166,9 +166,9 @@ public sealed class PdfImpositionService(IPdfPreflightService preflight) : IPdfI
             // Order matters here: a failed preflight outranks lost fonts, and lost fonts outrank
             // an incomplete preflight. Even with a failure set, the verified file is still moved
             // to the output path below.
-            failure = outputReport.Status == PreflightStatus.Failed ? ImpositionFailure.PreflightFailure
+            failure = outputReport.Status == PreflightStatus.Fail ? ImpositionFailure.PreflightFailure
                 : fontErrors.Count > 0 ? ImpositionFailure.FontLost
-                : outputReport.Status == PreflightStatus.CouldNotComplete ? ImpositionFailure.CouldNotComplete : ImpositionFailure.None;
+                : outputReport.Status == PreflightStatus.ProcessingError ? ImpositionFailure.CouldNotComplete : ImpositionFailure.None;
             var directory = Path.GetDirectoryName(request.OutputPath)!;
             // The temporary file sits in the destination directory, so the File.Move below stays
             // within one volume. The leading dot marks it as hidden on Unix-like systems.

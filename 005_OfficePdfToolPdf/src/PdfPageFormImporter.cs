@@ -23,9 +23,9 @@ internal static class PdfPageFormImporter
         var omitted = PdfImpositionAnnotations.Validate(page);
         if (omitted > 0)
             warnings.Add(FormattableString.Invariant($"Source PDF page {index + 1}: {omitted} borderless link annotation(s) omitted for print imposition. Printed text and graphics are preserved; these links are not clickable in the imposed PDF."));
-        var originalResources = page.Elements[PdfPage.Keys.Resources];
+        var originalResources = page.Elements["/Resources"];
         var resources = new PdfDictionary(page.Owner);
-        if (Inherited(page, PdfPage.Keys.Resources) is PdfDictionary inherited)
+        if (Inherited(page, "/Resources") is PdfDictionary inherited)
             foreach (var key in inherited.Elements.Keys) resources.Elements[key] = inherited.Elements[key];
         // A fresh GUID name cannot clash with any resource key already copied from the page, so
         // the group rides along as a resource and is found again by that name.
@@ -34,7 +34,7 @@ internal static class PdfPageFormImporter
         if (Resolve(originalGroup) != null) resources.Elements[groupKey] = originalGroup;
         try
         {
-            page.Elements[PdfPage.Keys.Resources] = resources;
+            page.Elements["/Resources"] = resources;
             var copy = new PdfPage(target);
             using (var graphics = XGraphics.FromPdfPage(copy)) graphics.DrawImage(source, 0, 0, source.PointWidth, source.PointHeight);
             // Drawing the form once onto a scratch page is how the copied form XObject is
@@ -47,7 +47,7 @@ internal static class PdfPageFormImporter
             // matrix is reset so placement is controlled only by the caller.
             result.Elements.SetRectangle("/BBox", new PdfRectangle(new XRect(box.Left, box.Bottom, box.Width, box.Height)));
             result.Elements.SetMatrix("/Matrix", XMatrix.Identity);
-            var xobjects = (PdfDictionary)Resolve(result.Elements[PdfPage.Keys.Resources])!;
+            var xobjects = (PdfDictionary)Resolve(result.Elements["/Resources"])!;
             if (Resolve(originalGroup) != null)
             {
                 // The group was smuggled in as a resource entry, so it is moved back to the form's
@@ -60,8 +60,8 @@ internal static class PdfPageFormImporter
         }
         finally
         {
-            if (originalResources == null) page.Elements.Remove(PdfPage.Keys.Resources);
-            else page.Elements[PdfPage.Keys.Resources] = originalResources;
+            if (originalResources == null) page.Elements.Remove("/Resources");
+            else page.Elements["/Resources"] = originalResources;
         }
     }
     /// <summary>
@@ -71,7 +71,7 @@ internal static class PdfPageFormImporter
     private static PdfItem? Inherited(PdfDictionary page, string key)
     {
         var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
-        for (PdfDictionary? current = page; current != null; current = Resolve(current.Elements[PdfPage.Keys.Parent]) as PdfDictionary)
+        for (PdfDictionary? current = page; current != null; current = Resolve(current.Elements["/Parent"]) as PdfDictionary)
         {
             if (!seen.Add(current)) throw new InvalidDataException("Cycle in source page parents.");
             var value = Resolve(current.Elements[key]); if (value != null) return value;

@@ -31,9 +31,9 @@ public sealed class PdfPageGeometryReader : IPdfPageGeometryReader
     /// </summary>
     internal static PdfPageGeometry ReadPage(PdfPage page, int pageNumber)
     {
-        var media = ReadBox(Inherited(page, PdfPage.Keys.MediaBox), nameof(PdfPage.MediaBox));
-        var crop = Inherited(page, PdfPage.Keys.CropBox) is { } cropItem ? ReadBox(cropItem, nameof(PdfPage.CropBox)) : media;
-        var rotateItem = Inherited(page, PdfPage.Keys.Rotate); var rotate = rotateItem is null ? 0d : Number(rotateItem);
+        var media = ReadBox(Inherited(page, "/MediaBox"), nameof(PdfPage.MediaBox));
+        var crop = Inherited(page, "/CropBox") is { } cropItem ? ReadBox(cropItem, nameof(PdfPage.CropBox)) : media;
+        var rotateItem = Inherited(page, "/Rotate"); var rotate = rotateItem is null ? 0d : Number(rotateItem);
         // Rotate must be a whole number within int range before the cast, so 90.5 or 3e10 are
         // rejected here rather than truncated or overflowed.
         if (rotate != Math.Truncate(rotate) || rotate is < int.MinValue or > int.MaxValue) throw new InvalidDataException($"Page {pageNumber}: invalid Rotate value.");
@@ -47,7 +47,7 @@ public sealed class PdfPageGeometryReader : IPdfPageGeometryReader
     private static PdfItem? Inherited(PdfPage page, string key)
     {
         var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
-        for (PdfDictionary? current = page; current != null; current = Resolve(current.Elements[PdfPage.Keys.Parent]) as PdfDictionary)
+        for (PdfDictionary? current = page; current != null; current = Resolve(current.Elements["/Parent"]) as PdfDictionary)
         {
             if (!seen.Add(current)) throw new InvalidDataException("Cycle in page parents while reading " + key + ".");
             // Resolving first means an explicit null entry counts as absent and the search

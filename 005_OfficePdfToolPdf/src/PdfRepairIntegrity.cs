@@ -28,7 +28,7 @@ internal static class PdfRepairIntegrity
     private static PdfItem? Inherited(PdfDictionary page, string key)
     {
         var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
-        for (PdfDictionary? current = page; current != null; current = PdfFontRepairService.Resolve(current.Elements[PdfPage.Keys.Parent]) as PdfDictionary)
+        for (PdfDictionary? current = page; current != null; current = PdfFontRepairService.Resolve(current.Elements["/Parent"]) as PdfDictionary)
         {
             if (!seen.Add(current)) throw new InvalidDataException("Cycle while checking inherited page geometry/resources.");
             // Unlike the other readers, an explicit null entry stops the search here and is
@@ -53,8 +53,8 @@ internal static class PdfRepairIntegrity
                 // Inherited page attributes are folded into each page so moving a value between a
                 // page and its parent, which changes nothing for readers, still keeps the same
                 // hash.
-                if (dictionary.Elements.GetName(PdfPage.Keys.Type) == "/Page")
-                    foreach (var key in new[] { PdfPage.Keys.MediaBox, PdfPage.Keys.CropBox, PdfPage.Keys.Rotate, PdfPage.Keys.Resources })
+                if (dictionary.Elements.GetName("/Type") == "/Page")
+                    foreach (var key in new[] { "/MediaBox", "/CropBox", "/Rotate", "/Resources" })
                         if (!entries.ContainsKey(key) && Inherited(dictionary, key) is { } inherited) entries.Add(key, inherited);
                 // Keys are sorted ordinally so dictionary order never affects the hash. Skipped:
                 // the catalog's /Metadata, back-pointers /Parent and /P, /FontFile2 on repaired

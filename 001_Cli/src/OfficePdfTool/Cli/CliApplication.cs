@@ -27,7 +27,7 @@ public static partial class CliApplication
     private static int RunPowerPoint(string[] args, TextWriter output, TextWriter error)
     {
         // A parse failure prints usage and returns 2, the same code ConversionExitCodes gives
-        // InvalidInput.
+        // InvalidRequest.
         if (!PowerPointCommandOptions.TryParse(args, out PowerPointConversionRequest? request))
         {
             error.WriteLine("Usage: officepdf ppt <input.pptx> -o <output.pdf> --layout <slides|2up|4up> [--overwrite] [--verbose] [--keep-temp]");
@@ -70,11 +70,11 @@ public static class ConversionExitCodes
         if (success && failure == ConversionFailure.None) return 0;
         return failure switch
         {
-            ConversionFailure.InvalidInput => 2,
-            ConversionFailure.WordNotInstalled or ConversionFailure.PowerPointNotInstalled => 3,
-            ConversionFailure.OfficeRuntime or ConversionFailure.OutputCreationFailed => 4,
+            ConversionFailure.InvalidRequest => 2,
+            ConversionFailure.InstallationFailure or ConversionFailure.OfficeStartupFailed => 3,
+            ConversionFailure.StageFailure or ConversionFailure.DestinationFailed => 4,
             ConversionFailure.WordStartupTimeout => 5,
-            ConversionFailure.PdfCreationFailed or ConversionFailure.ExportInProgress => 6,
+            ConversionFailure.PdfProcessing or ConversionFailure.ExportInProgress => 6,
             _ => 1
         };
     }

@@ -8,7 +8,9 @@ internal static class ConversionReportWriter
     /// <summary>
     /// A null report and any unlisted status both print "NOT COMPLETED".
     /// </summary>
-    public static string Status(PreflightReport? report) => report?.Status switch { PreflightStatus.Passed => "PASS", PreflightStatus.Failed => "FAIL", PreflightStatus.ProcessingError => "PROCESSING ERROR", _ => "NOT COMPLETED" };
+    public static string Status(PreflightReport? report) => report?.Status switch { PreflightStatus.Pass => "PASS", PreflightStatus.Fail => "FAIL", PreflightStatus.ProcessingError => "PROCESSING ERROR", _ => "NOT COMPLETED" };
+
+    public static string Outcome(bool? passed) => passed switch { true => "PASS", false => "FAIL", null => "NOT COMPLETED" };
 
     public static void Write(FontRepairResult? repair, PreflightReport? source, PreflightReport? final, bool verbose, string? temp, bool retained, bool published, bool success,
         ConversionFailure failure, IReadOnlyList<string> errors, IReadOnlyList<string> warnings, TextWriter output, OfficeFontSubstitutionReport? substitution = null)
@@ -25,7 +27,7 @@ internal static class ConversionReportWriter
             output.WriteLine($"Temporary Office re-export: {(substitution.ReexportSucceeded ? "PASS" : "FAIL")}");
             output.WriteLine($"Office render/repair passes: {substitution.OfficePassCount}");
             foreach (OfficeRepairPass pass in substitution.Passes)
-                foreach (FontRepairEntry font in pass.Repair.Fonts.Where(font => font.Disposition == FontRepairDisposition.Incompatible))
+                foreach (FontRepairEntry font in pass.Repair.Fonts.Where(font => font.Disposition == FontRepairDisposition.Rejected))
                 {
                     output.WriteLine($"Pass {pass.Number} used-glyph diagnosis: {font.PdfFontName} ({font.FontObjectId}); complete: {font.GlyphUsageComplete}; {font.GlyphUsageError}");
                     foreach (FontWidthMismatch mismatch in font.IncompatibleUsedGlyphs) output.WriteLine($"  Incompatible USED glyph: {mismatch.Description}");

@@ -20,7 +20,7 @@ public static class PowerPointCommandOptions
             else if (value == "--layout" && layout == null && index + 1 < args.Length)
             {
                 // An unknown layout value rejects the whole command line right away.
-                layout = args[++index] switch { "slides" => PowerPointLayout.Slides, "2up" => PowerPointLayout.TwoUp, "4up" => PowerPointLayout.FourUp, _ => null };
+                layout = args[++index] switch { "slides" => PowerPointLayout.Slides, "2up" => PowerPointLayout.A4TwoUp, "4up" => PowerPointLayout.A4FourUp, _ => null };
                 if (layout == null) return false;
             }
             else if (value == "--overwrite" && !overwrite) overwrite = true;
