@@ -88,7 +88,7 @@ namespace OfficePdfTool.Core
             Failure == ConversionFailure.None &&
             Errors.Count == 0 &&
             // A Slides layout needs only the source PDF; an imposed layout needs the page geometry
-            // and the final imposed PDF, including a FontPreflight-failed-but-written one.
+            // and the final imposed PDF, including a PreflightFailure-but-written one.
             (Request.Layout == PowerPointLayout.Slides ||
              (Imposition is { ImpositionSucceeded: true, PdfCreated: true } &&
               Imposition.Failure is ImpositionFailure.None or ImpositionFailure.PreflightFailure &&

@@ -78,7 +78,7 @@ public sealed record ConversionDisplay(
 
     /// <summary>
     /// Imposition is "Not applicable" for the Slides layout. Otherwise it shows PASS only when
-    /// imposition succeeded, made a PDF and ended with no failure or only a page-count change; a
+    /// imposition succeeded, made a PDF and ended with no failure or only a font-preflight finding; a
     /// missing result shows "Not run" and anything else FAIL.
     /// </summary>
     public static ConversionDisplay From(PowerPointConversionResult result) => Create(
