@@ -71,8 +71,10 @@ internal static class PowerPointEquationPreviews
     {
         string main = Targets(package, "").Single(relationship => relationship.Type.EndsWith("/officeDocument", StringComparison.Ordinal)).Part;
         Dictionary<string, string> mainTargets = Targets(package, main).ToDictionary(relationship => relationship.Id, relationship => relationship.Part);
-        string[] slides = Load(package.GetEntry(main)!).Descendants(Presentation + "sldId")
-            .Select(slide => mainTargets[(string)slide.Attribute(Relationships + "id")!]).ToArray();
+        string[] slides = Load(package.GetEntry(main) ?? throw new InvalidDataException("The presentation part is missing."))
+            .Descendants(Presentation + "sldId")
+            .Select(slide => mainTargets.GetValueOrDefault((string?)slide.Attribute(Relationships + "id") ?? ""))
+            .OfType<string>().Where(slide => package.GetEntry(slide) is not null).ToArray();
         var previews = new Dictionary<string, SortedSet<int>>(StringComparer.Ordinal);
         for (int index = 0; index < slides.Length; index++)
         {
@@ -116,7 +118,8 @@ internal static class PowerPointEquationPreviews
     private static XDocument Load(ZipArchiveEntry entry)
     {
         using Stream stream = entry.Open();
-        return XDocument.Load(stream);
+        try { return XDocument.Load(stream); }
+        catch (System.Xml.XmlException exception) { throw new InvalidDataException($"Package part {entry.FullName} is not well-formed XML: {exception.Message}", exception); }
     }
 
     /// <summary>The internal relationships of a part ("" for the package), with resolved part names.</summary>
