@@ -133,11 +133,11 @@ public sealed partial class PdfFontRepairService
                 UsedCharacters = used
             };
         var notResolved = new FontResolution(font.BaseFontName, null, null, null);
+        if (font.Embedded && !font.IsType3)
+            return (Entry(FontRepairDisposition.AlreadyCompatible, notResolved, "The font program is already embedded."), null);
         if (font.IsType3 || font.Subtype != "TrueType" || binding.Descriptor is null)
             return (Entry(FontRepairDisposition.Rejected, notResolved,
                 $"Only a simple TrueType font with a font descriptor can be repaired; this is {font.Subtype}.", FontRepairIssue.Unsupported), null);
-        if (font.Embedded)
-            return (Entry(FontRepairDisposition.AlreadyCompatible, notResolved, "The font program is already embedded."), null);
 
         FontResolution resolution = _resolver.Resolve(font.BaseFontName);
         if (!resolution.Success)

@@ -111,4 +111,18 @@ public class PdfFontRepairTests
         Assert.All(result.Fonts, font => Assert.Equal(FontRepairDisposition.Rejected, font.Disposition));
         Assert.All(preflight.Inspect(result.OutputPath).Fonts, font => Assert.False(font.Embedded));
     }
+
+    [Fact]
+    public void Embedded_font_of_any_type_is_already_compatible_and_a_Type3_font_stays_unsupported()
+    {
+        FontRepairResult result = Repair(pdf => [pdf.TrueTypeFont(), pdf.Type0Font()]);
+
+        Assert.True(result.OverallSuccess, string.Join("; ", result.Errors));
+        Assert.Equal(FontRepairFailure.None, result.Failure);
+        Assert.Equal([FontRepairDisposition.Repaired, FontRepairDisposition.AlreadyCompatible], result.Fonts.Select(font => font.Disposition));
+        Assert.Equal(PreflightStatus.Pass, preflight.Inspect(result.OutputPath).Status);
+
+        FontRepairEntry type3 = Assert.Single(Repair(pdf => [pdf.Type3Font()], overwrite: true).Fonts);
+        Assert.Equal((FontRepairDisposition.Rejected, FontRepairIssue.Unsupported), (type3.Disposition, type3.Issue));
+    }
 }

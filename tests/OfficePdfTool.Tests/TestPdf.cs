@@ -9,7 +9,7 @@ namespace OfficePdfTool.Tests;
 internal sealed class TestPdf
 {
     public const string FontDirectory = "/usr/share/fonts/truetype/dejavu";
-    public static readonly string DejaVuSans = Path.Combine(FontDirectory, "DejaVuSans.ttf");
+    public const string DejaVuSans = FontDirectory + "/DejaVuSans.ttf";
 
     private readonly List<byte[]> objects = [];
 
@@ -77,10 +77,18 @@ internal sealed class TestPdf
         return Add($"<< /Type /Font /Subtype /TrueType /BaseFont /{baseFont} /FirstChar 32 /LastChar 126 /Widths [{widths}] /Encoding /WinAnsiEncoding /FontDescriptor {descriptor} 0 R >>");
     }
 
-    public int Descriptor(string baseFont, bool embed)
+    public int Descriptor(string baseFont, bool embed, string program = DejaVuSans)
     {
-        string file = embed ? $" /FontFile2 {AddStream($"/Length1 {new FileInfo(DejaVuSans).Length}", File.ReadAllBytes(DejaVuSans))} 0 R" : "";
+        string file = embed ? $" /FontFile2 {AddStream($"/Length1 {new FileInfo(program).Length}", File.ReadAllBytes(program))} 0 R" : "";
         return Add($"<< /Type /FontDescriptor /FontName /{baseFont} /Flags 32 /FontBBox [-1021 -463 1793 1232] /ItalicAngle 0 /Ascent 928 /Descent -236 /CapHeight 729 /StemV 80{file} >>");
+    }
+
+    /// <summary>An embedded Type 0 font in Identity-H whose CIDFontType2 descendant holds the whole installed program.</summary>
+    public int Type0Font(string baseFont = "DejaVuSans-Bold")
+    {
+        int descriptor = Descriptor(baseFont, embed: true, Path.Combine(FontDirectory, baseFont + ".ttf"));
+        int descendant = Add($"<< /Type /Font /Subtype /CIDFontType2 /BaseFont /{baseFont} /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor {descriptor} 0 R /DW 1000 /CIDToGIDMap /Identity >>");
+        return Add($"<< /Type /Font /Subtype /Type0 /BaseFont /{baseFont} /Encoding /Identity-H /DescendantFonts [{descendant} 0 R] >>");
     }
 
     public int Type3Font()
