@@ -21,7 +21,7 @@ internal static class PowerPointConversionWriter
             output.WriteLine(FormattableString.Invariant($"Source slides: {source.SlideCount}; slide size: {source.WidthPoints:0.###} x {source.HeightPoints:0.###} pt"));
         foreach (PowerPointPreviewNormalization preview in result.PreparedSource?.Previews ?? [])
             output.WriteLine($"Equation preview normalized: {preview.Part}; slides {string.Join(",", preview.Slides)}");
-        output.WriteLine($"Slide geometry: {(result.Geometry is null ? "NOT COMPLETED" : result.Geometry.Passed ? "PASS" : "FAIL")}");
+        output.WriteLine($"Slide geometry: {ConversionReportWriter.Outcome(result.Geometry?.Passed)}");
         foreach (string error in result.Geometry?.Errors ?? []) output.WriteLine($"  {error}");
         if (result.Request.Layout != PowerPointLayout.Slides)
             output.WriteLine($"Imposition: {(result.Imposition is null ? "NOT COMPLETED" : $"{(result.Imposition.ImpositionSucceeded ? "PASS" : "FAIL")}; placements: {result.Imposition.Placements.Count}; failure: {result.Imposition.Failure}")}");
