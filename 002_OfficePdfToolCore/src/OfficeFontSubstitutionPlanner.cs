@@ -126,7 +126,9 @@ public static partial class OfficeFontSubstitutionPlanner
         if (face.Contains("italic", StringComparison.OrdinalIgnoreCase) ||
             face.Contains("oblique", StringComparison.OrdinalIgnoreCase)) value |= OfficeFontStyle.Italic;
         // Strips a trailing face word and an optional MT suffix, then separators; for example
-        // "TimesNewRomanPS-BoldMT" becomes "TimesNewRomanPS" and then "Times New Roman".
+        // "TimesNewRomanPS-BoldMT" becomes "TimesNewRomanPS" and then "Times New Roman". "Roman"
+        // is a face word only after a hyphen, as in "Times-Roman", so "TimesNewRoman" and
+        // "Times New Roman" keep their family.
         var base13 = FaceSuffix().Replace(parsedName, "").Trim([' ', '-', ',']);
         if (base13.Equals("TimesNewRomanPS", StringComparison.OrdinalIgnoreCase)) base13 = "Times New Roman";
         if (base13.Equals("Arial", StringComparison.OrdinalIgnoreCase)) base13 = "Arial";
@@ -229,7 +231,7 @@ public static partial class OfficeFontSubstitutionPlanner
     }
 
     [System.Text.RegularExpressions.GeneratedRegex(
-        @"(?:[ ,\-]?(?:BoldItalic|BoldOblique|DemiItalic|Bold|Italic|Oblique|Regular|Roman))?(?:MT)?$",
+        @"(?:[ ,\-]?(?:BoldItalic|BoldOblique|DemiItalic|Bold|Italic|Oblique|Regular)|-Roman)?(?:MT)?$",
         System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
     private static partial System.Text.RegularExpressions.Regex FaceSuffix();
 }

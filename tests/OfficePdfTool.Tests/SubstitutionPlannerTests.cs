@@ -76,6 +76,7 @@ public class SubstitutionPlannerTests
     [InlineData("Arial,Italic", null, null, "Arial", OfficeFontStyle.Italic)]
     [InlineData("Garamond", "Garamond Premier", "Semibold Demi", "Garamond Premier", OfficeFontStyle.Bold)]
     [InlineData("Foo-Oblique", "", "(unavailable)", "Foo", OfficeFontStyle.Italic)]
+    [InlineData("Times New Roman", null, null, "Times New Roman", OfficeFontStyle.Regular)]
     public void ParseFace_strips_subset_tag_and_style_words(string pdfName, string? family, string? style, string expectedFamily, OfficeFontStyle expectedStyle) =>
         Assert.Equal((expectedFamily, expectedStyle), OfficeFontSubstitutionPlanner.ParseFace(pdfName, family, style));
 
