@@ -104,9 +104,10 @@ public sealed class PowerPointPdfExporter : IPowerPointPdfExporter
         var exported = false;
         var cleanup = true;
         var failure = ConversionFailure.None;
-        // This operation string decides the failure kind in the catch block. Only an exception
-        // raised before it changes counts as a startup failure.
-        var operation = "starting Microsoft PowerPoint";
+        // This operation string decides the failure kind in the catch block. A refused request is
+        // an invalid request, and only an exception raised while starting counts as a startup
+        // failure.
+        var operation = "validating the export request";
         var errors = new List<string>();
         // Each cleanup step runs even if an earlier one threw. Only the first recorded failure
         // kind is kept, so a cleanup error never hides an export error.
@@ -133,6 +134,7 @@ public sealed class PowerPointPdfExporter : IPowerPointPdfExporter
             // The output must not exist yet, so a PDF left by an earlier run can never be reported
             // as this export.
             if (File.Exists(request.OutputPath)) throw new ArgumentException("The exporter requires a new staging PDF path.");
+            operation = "starting Microsoft PowerPoint";
             request.Progress?.Report(ConversionStage.StartingOffice);
             session = createSession(process);
             diagnostics = session.Start();
@@ -159,7 +161,9 @@ public sealed class PowerPointPdfExporter : IPowerPointPdfExporter
         }
         catch (Exception exception)
         {
-            failure = operation == "starting Microsoft PowerPoint"
+            failure = operation == "validating the export request"
+                ? ConversionFailure.InvalidRequest
+                : operation == "starting Microsoft PowerPoint"
                 ? ConversionFailure.OfficeStartupFailed
                 : ConversionFailure.DestinationFailed;
             errors.Add($"Failed while {operation}: {exception.Message} (0x{exception.HResult:X8}).");

@@ -86,6 +86,8 @@ internal sealed class WordComSession : IWordSession
         }
         catch
         {
+            // Ownership was not proven, so Quit must leave this instance running.
+            owned = false;
             owner.Dispose();
             throw;
         }

@@ -52,9 +52,9 @@ public sealed class WordPdfExporter : IWordPdfExporter {
         var failure = ConversionFailure.None;
         var diagnostics = new WordDiagnostics(null, null);
         IReadOnlyList<FontSubstitutionUsage> substitutions = Array.Empty<FontSubstitutionUsage>();
-        // The stage text both labels errors and classifies them: only a failure while still
-        // starting Word counts as an installation failure.
-        var stage = "starting Microsoft Word";
+        // The stage text both labels errors and classifies them: a refused request is an invalid
+        // request, and only a failure while still starting Word counts as an installation failure.
+        var stage = "validating the export request";
         var errors = new List<string>();
         // Cleanup errors never throw. They mark cleanup as failed and only set a stage failure if
         // no earlier failure was recorded.
@@ -64,6 +64,7 @@ public sealed class WordPdfExporter : IWordPdfExporter {
         try {
             if (!File.Exists(request.InputPath) || !Path.GetExtension(request.InputPath).Equals(".docx", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("A readable input DOCX is required.");
             if (File.Exists(request.OutputPath)) throw new ArgumentException("The exporter requires a new staging PDF path.");
+            stage = "starting Microsoft Word";
             request.Progress?.Report(ConversionStage.ApplicationStarting);
             session = createSession(process);
             diagnostics = session.Start();
@@ -87,7 +88,8 @@ public sealed class WordPdfExporter : IWordPdfExporter {
             stage = "reading the rendered Word page count";
             diagnostics = diagnostics with { SourcePageCount = session.ReadPageCount() };
         } catch (Exception exception) {
-            failure = stage == "starting Microsoft Word" ? ConversionFailure.InstallationFailure : ConversionFailure.StageFailure;
+            failure = stage == "validating the export request" ? ConversionFailure.InvalidRequest
+                : stage == "starting Microsoft Word" ? ConversionFailure.InstallationFailure : ConversionFailure.StageFailure;
             errors.Add($"Failed while {stage}: {exception.Message} (0x{exception.HResult:X8}).");
             if (request.VerboseDiagnostics) errors.Add(exception.ToString());
         } finally {
