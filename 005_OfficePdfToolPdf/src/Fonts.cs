@@ -45,12 +45,16 @@ public sealed class SfntFontFile
         // instead of yielding widths for a different program.
         if (!hash.Equals(expected.Sha256, StringComparison.Ordinal))
             throw new InvalidDataException("Installed font changed after resolution; retry against a stable font installation.");
+        // The format is checked before the file is parsed as one standalone face, which a
+        // collection or a face with conflicting PostScript names is not.
+        if (expected.Format != "TrueType")
+            throw new NotSupportedException("Only standalone static TrueType programs are supported; found "
+                + expected.Format + ".");
         InstalledFontIdentity actual = ReadIdentity(bytes, expected.Path, hash, 0, 0, false).Single();
         // Only a standalone face whose identity, including the sorted full-name list, still equals
         // the resolved one is accepted; FullNames is compared separately because record equality
         // on an array compares references.
-        if (expected.Format != "TrueType" ||
-            !actual.FullNames.SequenceEqual(expected.FullNames, StringComparer.Ordinal) ||
+        if (!actual.FullNames.SequenceEqual(expected.FullNames, StringComparer.Ordinal) ||
             actual with { FullNames = expected.FullNames } != expected)
             throw new NotSupportedException("Only standalone static TrueType programs are supported; found "
                 + expected.Format + ".");

@@ -142,10 +142,10 @@ public sealed class PdfImpositionService(IPdfPreflightService preflight) : IPdfI
                         var name = "/Source" + placement.SourcePageIndex.ToString(CultureInfo.InvariantCulture);
                         xObjects.Elements[name] = forms[placement.SourcePageIndex].Reference;
                         var transform = placement.Transform; var rect = placement.TargetRectangle;
-                        // The rectangle and "re n" clip drawing to the placement cell before the
+                        // The rectangle and "re W n" clip drawing to the placement cell before the
                         // cm matrix maps the form into it. The q/Q pair keeps the clip and matrix
                         // from leaking into the next placement.
-                        content.Append(FormattableString.Invariant($"q\n{N(rect.Left)} {N(rect.Bottom)} {N(rect.Width)} {N(rect.Height)} re n\n{N(transform.A)} {N(transform.B)} {N(transform.C)} {N(transform.D)} {N(transform.E)} {N(transform.F)} cm\n{name} Do\nQ\n"));
+                        content.Append(FormattableString.Invariant($"q\n{N(rect.Left)} {N(rect.Bottom)} {N(rect.Width)} {N(rect.Height)} re W n\n{N(transform.A)} {N(transform.B)} {N(transform.C)} {N(transform.D)} {N(transform.E)} {N(transform.F)} cm\n{name} Do\nQ\n"));
                     }
                     foreach (var line in request.Layout.Lines.Where(value => value.TargetPageIndex == index))
                         content.Append($"q\n0 G 1 J 1 j {N(line.Width)} w\n{N(line.Start.X)} {N(line.Start.Y)} m {N(line.End.X)} {N(line.End.Y)} l S\nQ\n");

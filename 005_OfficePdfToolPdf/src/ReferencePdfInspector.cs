@@ -34,7 +34,7 @@ public sealed class ReferencePdfInspector
             // An unreadable content stream only adds a warning. The page is still reported, with
             // empty observations.
             try { content = ReferenceContentProbe.Read(page); }
-            catch (Exception exception) when (exception is ContentReaderException or InvalidDataException or NotImplementedException)
+            catch (Exception exception) when (exception is ContentReaderException or InvalidDataException or NotImplementedException or ArgumentOutOfRangeException)
             {
                 warnings.Add("Content geometry/font-use probe unavailable: " + exception.Message);
                 content = new([], [], []);

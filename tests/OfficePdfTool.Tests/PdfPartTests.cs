@@ -61,6 +61,9 @@ public class PdfPartTests
         IReadOnlyList<PdfPageGeometry> pages = new PdfPageGeometryReader().Read(output);
         Assert.Empty(layout == PowerPointLayout.A4TwoUp ? A4TwoUpLayout.ValidateOutput(slides, pages) : A4FourUpLayout.ValidateOutput(slides, pages));
         Assert.Equal(sheets, pages.Count);
+        // Each slide is clipped to its cell, so content beyond the slide cannot draw over its neighbours.
+        Assert.Equal(result.Placements.Select(placement => placement.TargetRectangle), new ReferencePdfInspector().Inspect(output).Pages
+            .SelectMany(page => page.Content.Rectangles.Where(rectangle => rectangle.Clips).Select(rectangle => rectangle.Bounds)));
         FontInspectionResult font = Assert.Single(result.FinalPreflight!.Fonts);
         Assert.Equal("DejaVuSans", font.BaseFontName);
         Assert.Equal(Enumerable.Range(1, sheets), font.Pages);
