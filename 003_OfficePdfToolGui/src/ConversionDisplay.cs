@@ -167,7 +167,7 @@ public sealed record ConversionDisplay(
         // its repair label is one of the listed values.
         foreach (FontRow row in fonts.Where(row =>
             (repair is not null || final is not null) &&
-            (row.Embedded is "NO" || row.Repair is "Unsupported" or "Restricted" or "Not found")))
+            (row.Embedded is "NO" || row.Repair is "Unsupported" or "Unsupported — see reason" or "Restricted" or "Exact installed font not found")))
         {
             message += $"\n{row.Name}: {row.Repair}.";
         }
