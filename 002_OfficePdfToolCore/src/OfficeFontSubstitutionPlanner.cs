@@ -129,11 +129,11 @@ public static partial class OfficeFontSubstitutionPlanner
         // "TimesNewRomanPS-BoldMT" becomes "TimesNewRomanPS" and then "Times New Roman". "Roman"
         // is a face word only after a hyphen, as in "Times-Roman", so "TimesNewRoman" and
         // "Times New Roman" keep their family.
-        var base13 = FaceSuffix().Replace(parsedName, "").Trim([' ', '-', ',']);
-        if (base13.Equals("TimesNewRomanPS", StringComparison.OrdinalIgnoreCase)) base13 = "Times New Roman";
-        if (base13.Equals("Arial", StringComparison.OrdinalIgnoreCase)) base13 = "Arial";
+        var baseFamily = FaceSuffix().Replace(parsedName, "").Trim([' ', '-', ',']);
+        if (baseFamily.Equals("TimesNewRomanPS", StringComparison.OrdinalIgnoreCase)) baseFamily = "Times New Roman";
+        if (baseFamily.Equals("Arial", StringComparison.OrdinalIgnoreCase)) baseFamily = "Arial";
         // A non-blank resolved family overrides the name parsed from the PDF font name.
-        return (string.IsNullOrWhiteSpace(family) ? base13 : family, value);
+        return (string.IsNullOrWhiteSpace(family) ? baseFamily : family, value);
     }
 
     public static bool SameFamily(string first, string second)

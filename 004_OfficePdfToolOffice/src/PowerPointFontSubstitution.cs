@@ -15,33 +15,33 @@ namespace OfficePdfTool.Office
             }
 
             var usage = new SubstitutionUsageCollector(candidates);
-            using var synchronization = new ComObjects();
-            var slides = synchronization.Hold(presentation.Slides);
+            using var owned = new ComObjects();
+            var slides = owned.Hold(presentation.Slides);
             // Master and layout shapes are collected here and visited once after all slides, so
             // text shared by many slides is changed once and its usage lists every slide that
             // shows it.
             var masters = new Dictionary<string, (dynamic Shape, List<int> Pages)>();
             void AddOwner(string key, object owner, int slide)
             {
-                if (!masters.TryGetValue(key, out var owner_value))
+                if (!masters.TryGetValue(key, out var entry))
                 {
-                    owner_value = (owner, new List<int>());
+                    entry = (owner, new List<int>());
                 }
-                owner_value.Pages.Add(slide);
-                masters[key] = owner_value;
-            };
+                entry.Pages.Add(slide);
+                masters[key] = entry;
+            }
             for (int slideIndex = 1; slideIndex <= (int)slides.Count; slideIndex++)
             {
-                using var synchronization2 = new ComObjects();
-                var slide = synchronization2.Hold(slides[slideIndex]);
-                Shapes(synchronization2.Hold(slide.Shapes), new[] { slideIndex }, "Slide shapes", candidates, usage, false, 0);
+                using var slideOwned = new ComObjects();
+                var slide = slideOwned.Hold(slides[slideIndex]);
+                Shapes(slideOwned.Hold(slide.Shapes), new[] { slideIndex }, "Slide shapes", candidates, usage, false, 0);
                 if ((int)slide.DisplayMasterShapes != 0)
                 {
                     // Master and layout are held by the outer scope, not the per-slide one,
                     // because they are used after the slide loop ends and must outlive this
                     // iteration.
-                    var master = synchronization.Hold(slide.Master);
-                    var layout = synchronization.Hold(slide.CustomLayout);
+                    var master = owned.Hold(slide.Master);
+                    var layout = owned.Hold(slide.CustomLayout);
                     AddOwner("master:" + (string)master.Name, master, slideIndex);
                     // The layout key joins the master name with the layout index, so layouts with
                     // the same index under different masters stay separate entries.
@@ -52,8 +52,8 @@ namespace OfficePdfTool.Office
             // added for that key, in slide order.
             foreach (var (key, owner) in masters)
             {
-                using var synchronization2 = new ComObjects();
-                Shapes(synchronization2.Hold(owner.Shape.Shapes), owner.Pages, key, candidates, usage, true, 0);
+                using var masterOwned = new ComObjects();
+                Shapes(masterOwned.Hold(owner.Shape.Shapes), owner.Pages, key, candidates, usage, true, 0);
             }
             return usage.Build();
         }
@@ -68,8 +68,8 @@ namespace OfficePdfTool.Office
             }
             for (int index = 1; index <= (int)collection.Count; index++)
             {
-                using var synchronization = new ComObjects();
-                dynamic shape = synchronization.Hold(collection[index]);
+                using var shapeOwned = new ComObjects();
+                dynamic shape = shapeOwned.Hold(collection[index]);
                 if ((int)shape.Visible == 0)
                 {
                     continue;
@@ -83,22 +83,22 @@ namespace OfficePdfTool.Office
                 // to the table and text checks below.
                 if ((int)shape.Type == 6)
                 {
-                    Shapes(synchronization.Hold(shape.GroupItems), pages, area + " / group", candidates, usage, inherited, depth + 1);
+                    Shapes(shapeOwned.Hold(shape.GroupItems), pages, area + " / group", candidates, usage, inherited, depth + 1);
                 }
                 if ((int)shape.HasTable != 0)
                 {
-                    dynamic table = synchronization.Hold(shape.Table);
-                    dynamic rows = synchronization.Hold(table.Rows);
-                    dynamic columns = synchronization.Hold(table.Columns);
+                    dynamic table = shapeOwned.Hold(shape.Table);
+                    dynamic rows = shapeOwned.Hold(table.Rows);
+                    dynamic columns = shapeOwned.Hold(table.Columns);
                     for (int row = 1; row <= (int)rows.Count; row++)
                     {
                         for (int column = 1; column <= (int)columns.Count; column++)
                         {
-                            using var synchronization2 = new ComObjects();
+                            using var cellOwned = new ComObjects();
                             // Every row and column pair is visited, so a merged cell may be
                             // reported more than once.
-                            dynamic cell = synchronization2.Hold(table.Cell(row, column));
-                            Text(synchronization2.Hold(cell.Shape), pages, area + " / table", candidates, usage);
+                            dynamic cell = cellOwned.Hold(table.Cell(row, column));
+                            Text(cellOwned.Hold(cell.Shape), pages, area + " / table", candidates, usage);
                         }
                     }
                 }
@@ -112,22 +112,22 @@ namespace OfficePdfTool.Office
             {
                 return;
             }
-            using var synchronization = new ComObjects();
-            var textFrame = synchronization.Hold(shape.TextFrame);
+            using var owned = new ComObjects();
+            var textFrame = owned.Hold(shape.TextFrame);
             if ((int)textFrame.HasText == 0)
             {
                 return;
             }
-            var textRange = synchronization.Hold(textFrame.TextRange);
-            var runs = synchronization.Hold(textRange.Runs());
+            var textRange = owned.Hold(textFrame.TextRange);
+            var runs = owned.Hold(textRange.Runs());
             // Runs are walked from last to first, and characters within a run likewise, so that
             // renaming a font, which can split or merge runs, does not shift positions still to be
             // visited.
             for (int index = (int)runs.Count; index >= 1; index--)
             {
-                using var synchronization2 = new ComObjects();
-                var run = synchronization2.Hold(textRange.Runs(index, 1));
-                var font = synchronization2.Hold(run.Font);
+                using var runOwned = new ComObjects();
+                var run = runOwned.Hold(textRange.Runs(index, 1));
+                var font = runOwned.Hold(run.Font);
                 bool bold = (int)font.Bold == -1, italic = (int)font.Italic == -1;
                 foreach (var candidate in candidates)
                 {
@@ -142,11 +142,11 @@ namespace OfficePdfTool.Office
                             {
                                 continue;
                             }
-                            using var synchronization3 = new ComObjects();
+                            using var characterOwned = new ComObjects();
                             // Characters is 1-based while the string offset is 0-based, hence
                             // offset + 1.
-                            var character = synchronization3.Hold(run.Characters(offset + 1, 1));
-                            var characterFont = synchronization3.Hold(character.Font);
+                            var character = characterOwned.Hold(run.Characters(offset + 1, 1));
+                            var characterFont = characterOwned.Hold(character.Font);
                             string? characterFamily = (string)characterFont.Name;
                             bool characterBold = (int)characterFont.Bold == -1, characterItalic = (int)characterFont.Italic == -1;
                             if (!OfficeFontSubstitutionPlanner.Matches(candidate, characterFamily, characterBold, characterItalic))
@@ -179,9 +179,9 @@ namespace OfficePdfTool.Office
                             {
                                 continue;
                             }
-                            using var synchronization3 = new ComObjects();
-                            var character = synchronization3.Hold(run.Characters(offset + 1, 1));
-                            var characterFont = synchronization3.Hold(character.Font);
+                            using var characterOwned = new ComObjects();
+                            var character = characterOwned.Hold(run.Characters(offset + 1, 1));
+                            var characterFont = characterOwned.Hold(character.Font);
                             string? characterSymbol = (string)character.Text;
                             string? characterFamily = (string)characterFont.Name;
                             bool characterBold = (int)characterFont.Bold == -1, characterItalic = (int)characterFont.Italic == -1;

@@ -118,15 +118,15 @@ public sealed class SfntFontFile
         // distinct subtables, make the width mapping ambiguous.
         if (windowsOffsets.Distinct().Count() != 1)
             throw new NotSupportedException("A unique Windows Unicode BMP cmap (3,1) is required for WinAnsi repair.");
-        int cmapUnbounded = windowsOffsets[0];
+        int subtableOffset = windowsOffsets[0];
         // The subtable must start after the encoding records and leave room for the 16-byte format
         // 4 header.
-        if (cmapUnbounded < 4 + 8 * cmapCount || cmapUnbounded > tables["cmap"].Length - 16)
+        if (subtableOffset < 4 + 8 * cmapCount || subtableOffset > tables["cmap"].Length - 16)
             throw new InvalidDataException("Invalid TrueType cmap offset.");
-        cmap = directory + cmapUnbounded;
+        cmap = directory + subtableOffset;
         if (U16(data, cmap) != 4) throw new NotSupportedException("Only cmap format 4 is supported for this simple-font repair.");
         cmapLength = U16(data, cmap + 2);
-        if (cmapLength < 16 || cmapUnbounded + cmapLength > tables["cmap"].Length)
+        if (cmapLength < 16 || subtableOffset + cmapLength > tables["cmap"].Length)
             throw new InvalidDataException("Invalid TrueType cmap length.");
         ushort segmentBytes = U16(data, cmap + 6);
         // segCountX2 must be even and nonzero, and the header plus its four parallel arrays (plus
@@ -189,12 +189,12 @@ public sealed class SfntFontFile
         var names = ReadNames(data.AsSpan(nameTable.Offset, nameTable.Length).ToArray());
         if (!names.TryGetValue(6, out var postscript) || postscript.Count == 0)
             throw new InvalidDataException("SFNT has no supported PostScript name record.");
-        string[] validPostScriptNames = postscript.Select(value => value.Name)
+        string[] distinctPostScriptNames = postscript.Select(value => value.Name)
             .Distinct(StringComparer.Ordinal).ToArray();
         // Exactly one distinct PostScript name is required; it must be 1 to 63 printable ASCII
         // characters without PDF delimiters, so it can be used as a PDF name.
-        bool invalidPostScriptName = validPostScriptNames.Length != 1 ||
-            validPostScriptNames.Any(value =>
+        bool invalidPostScriptName = distinctPostScriptNames.Length != 1 ||
+            distinctPostScriptNames.Any(value =>
             {
                 int length = value.Length;
                 return length is < 1 or > 63 ||
@@ -217,7 +217,7 @@ public sealed class SfntFontFile
         string Name(ushort id) => names.TryGetValue(id, out var value)
             ? value.OrderByDescending(value => value.Priority).ThenBy(value => value.Name,
                 StringComparer.Ordinal).First().Name : "(unavailable)";
-        return validPostScriptNames.Select(value => new InstalledFontIdentity(
+        return distinctPostScriptNames.Select(value => new InstalledFontIdentity(
             Path.GetFullPath(path), Name(1), Name(4), value, Name(5), os2Version, fsType,
             hash, format, face)
         {
@@ -354,8 +354,8 @@ public sealed class WindowsInstalledFontResolver : IInstalledFontResolver
         foreach (var (hive, root) in registrations)
         {
             // The 64-bit view is opened so a 32-bit process does not read the redirected registry.
-            using var base64 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-            using RegistryKey? key = base64.OpenSubKey(
+            using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
+            using RegistryKey? key = baseKey.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts", false);
             if (key is null) continue;
             foreach (string name in key.GetValueNames().Order(StringComparer.Ordinal))

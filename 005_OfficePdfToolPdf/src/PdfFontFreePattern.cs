@@ -102,7 +102,7 @@ public sealed partial class PdfFontRepairService : IPdfFontRepairService
             Resolve(font.Elements["/Widths"]) is not PdfArray widths ||
             widths.Elements.Count != last.Value - first.Value + 1)
             throw new NotSupportedException("Invalid FirstChar/LastChar/Widths for a simple TrueType font.");
-        int checked_ = 0;
+        int compared = 0;
         List<FontWidthMismatch> mismatches = [];
         // Any used code outside FirstChar..LastChar has no declared width to verify, so the font
         // is rejected before the loop.
@@ -125,11 +125,11 @@ public sealed partial class PdfFontRepairService : IPdfFontRepairService
             // 500.9 but fails against 501.5.
             if (Math.Abs(actual - width) > 1.0)
                 mismatches.Add(new FontWidthMismatch(code, unicode.Value, width, actual));
-            checked_++;
+            compared++;
         }
         // If no width was compared, compatibility is unproven, so the font is rejected instead of
         // passing vacuously.
-        if (checked_ == 0) throw new NotSupportedException("No nonzero PDF widths are available to verify font compatibility.");
+        if (compared == 0) throw new NotSupportedException("No nonzero PDF widths are available to verify font compatibility.");
         if (mismatches.Count > 0)
             throw new WidthMismatchException(mismatches);
     }

@@ -47,14 +47,14 @@ internal static class PdfPageFormImporter
             // matrix is reset so placement is controlled only by the caller.
             result.Elements.SetRectangle("/BBox", new PdfRectangle(new XRect(box.Left, box.Bottom, box.Width, box.Height)));
             result.Elements.SetMatrix("/Matrix", XMatrix.Identity);
-            var xobjects = (PdfDictionary)Resolve(result.Elements["/Resources"])!;
+            var formResources = (PdfDictionary)Resolve(result.Elements["/Resources"])!;
             if (Resolve(originalGroup) != null)
             {
                 // The group was smuggled in as a resource entry, so it is moved back to the form's
                 // /Group and removed from the resources to leave no stray key.
-                var copiedGroup = xobjects.Elements[groupKey] ?? throw new InvalidDataException("PDFsharp did not copy the page transparency group.");
+                var copiedGroup = formResources.Elements[groupKey] ?? throw new InvalidDataException("PDFsharp did not copy the page transparency group.");
                 result.Elements["/Group"] = copiedGroup;
-                xobjects.Elements.Remove(groupKey);
+                formResources.Elements.Remove(groupKey);
             }
             return result;
         }

@@ -19,12 +19,12 @@ internal static class ReferenceContentProbe
         var text = Affine.Identity;
         var pending = new List<(int Operator, PdfBox Box)>();
         var clip = false;
-        var operator_ = 0;
+        var operatorIndex = 0;
         foreach (var item in ContentReader.ReadContent(page))
         {
             // This is a 1-based position of each top-level content item, counted before the
             // operator filter, so non-operator items also advance it.
-            operator_++;
+            operatorIndex++;
             if (item is not COperator op) continue;
             var values = op.Operands;
             switch (op.Name)
@@ -68,7 +68,7 @@ internal static class ReferenceContentProbe
                 }
                 case "re":
                     var box = current.Matrix.Rectangle(Number(values[0]), Number(values[1]), Number(values[2]), Number(values[3]));
-                    pending.Add((operator_, box));
+                    pending.Add((operatorIndex, box));
                     break;
                 case "W" or "W*":
                     clip = true;
