@@ -116,7 +116,7 @@ public sealed class WordConversionService
         {
             // Keep the caller's opaque file handle authoritative: no Word work or
             // temporary sibling is started until that handle opens successfully.
-            using (var sourceProbe = new FileStream(request.InputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (new FileStream(request.InputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 Directory.CreateDirectory(work.DirectoryPath);
 

@@ -194,15 +194,13 @@ internal sealed class PowerPointComSession : IPowerPointSession
 
         try
         {
-            int? security = previousSecurity;
-            if (security is not null)
+            if (previousSecurity is not null)
             {
-                ((dynamic)application).AutomationSecurity = security.Value;
+                ((dynamic)application).AutomationSecurity = previousSecurity.Value;
             }
-            int? alerts = previousAlerts;
-            if (alerts is not null)
+            if (previousAlerts is not null)
             {
-                ((dynamic)application).DisplayAlerts = alerts.Value;
+                ((dynamic)application).DisplayAlerts = previousAlerts.Value;
             }
         }
         finally { ((dynamic)application).Quit(); }
@@ -213,15 +211,15 @@ internal sealed class PowerPointComSession : IPowerPointSession
         // Every reference is released even when an earlier one fails, and all failures are
         // reported together.
         List<Exception> errors = [];
-        Process(ref presentation);
-        Process(ref presentations);
-        Process(ref application);
+        Free(ref presentation);
+        Free(ref presentations);
+        Free(ref application);
         if (errors.Count > 0)
         {
             throw new AggregateException("PowerPoint COM release failed.", errors);
         }
 
-        void Process(ref object? value)
+        void Free(ref object? value)
         {
             try
             {

@@ -97,13 +97,13 @@ internal sealed class WordComSession : IWordSession
         dynamicApplication.ScreenUpdating = false;
         // The previous values are captured before being overridden so Quit can restore them on the
         // owned instance.
-        previousSecurity = (int)(dynamic)dynamicApplication.AutomationSecurity;
+        previousSecurity = (int)dynamicApplication.AutomationSecurity;
         dynamicApplication.AutomationSecurity = 3; // msoAutomationSecurityForceDisable
         options = dynamicApplication.Options;
         previousUpdateLinks = (bool)((dynamic)options!).UpdateLinksAtOpen;
         ((dynamic)options).UpdateLinksAtOpen = false;
-        string version = (string)(dynamic)dynamicApplication.Version;
-        string build = (string)(dynamic)dynamicApplication.Build;
+        string version = (string)dynamicApplication.Version;
+        string build = (string)dynamicApplication.Build;
         return new WordDiagnostics(version, build, (int)processId);
     }
 

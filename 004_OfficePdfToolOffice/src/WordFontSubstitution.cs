@@ -200,7 +200,7 @@ internal static class WordFontSubstitution
             var firstRange = com.Hold(range.Duplicate);
             firstRange.Collapse(1);
             var firstPage = (int)firstRange.Information[3];
-            var visible = OfficePdfTool.Core.IncompatibleGlyphFallback.VisibleCharacters((string)range.Text);
+            var visible = IncompatibleGlyphFallback.VisibleCharacters((string)range.Text);
             // A range with no visible characters is still recorded, with its flag set, so that
             // substitutions in invisible text stay traceable.
             usage.Add(candidate, visible, Enumerable.Range(Math.Max(1, firstPage), Math.Max(1, lastPage - firstPage + 1)), area + $" / range [{start},{end})", visible == 0);

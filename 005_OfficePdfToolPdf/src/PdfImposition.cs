@@ -172,7 +172,7 @@ public sealed class PdfImpositionService(IPdfPreflightService preflight) : IPdfI
             var directory = Path.GetDirectoryName(request.OutputPath)!;
             // The temporary file sits in the destination directory, so the File.Move below stays
             // within one volume. The leading dot marks it as hidden on Unix-like systems.
-            var tempName = "." + "officepdf-" + Guid.NewGuid().ToString("N") + ".tmp";
+            var tempName = ".officepdf-" + Guid.NewGuid().ToString("N") + ".tmp";
             tempOutput = Path.Combine(directory, tempName);
             using (var verified = File.OpenRead(candidatePath))
             using (var output = new FileStream(tempOutput, FileMode.CreateNew, FileAccess.Write, FileShare.None))
