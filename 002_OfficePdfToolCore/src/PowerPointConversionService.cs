@@ -408,7 +408,7 @@ public sealed class PowerPointConversionService
     }
 
     /// <summary>
-    /// Returns the path that publication should use: the native PDF for Preserve, otherwise the
+    /// Returns the path that publication should use: the native PDF for Slides, otherwise the
     /// imposed PDF. Throws on imposition failure, apart from font-preflight findings, which are
     /// left for the later font repair.
     /// </summary>

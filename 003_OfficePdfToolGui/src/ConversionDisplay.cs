@@ -369,7 +369,7 @@ public sealed record ConversionDisplay(
             item.PdfFontName == font.BaseFontName);
         // When no entry matches the object, a same-named entry is used only if all same-named
         // entries agree on disposition and issue. Two "Arial" entries that both say Repaired give
-        // one answer; if one says Repaired and one Failed, the row takes neither.
+        // one answer; if one says Repaired and one Rejected, the row takes neither.
         FontRepairEntry[] sameName = entries.Where(item =>
             item.PdfFontName == font.BaseFontName).ToArray();
         if (own is null && sameName.Length > 0 &&
