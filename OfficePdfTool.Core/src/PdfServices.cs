@@ -1,5 +1,5 @@
 /*
- * The PDF and font services the conversions run through, one member each; 005_OfficePdfToolPdf
+ * The PDF and font services the conversions run through, one member each; OfficePdfTool.Pdf
  * implements them.
  */
 namespace OfficePdfTool.Core;
