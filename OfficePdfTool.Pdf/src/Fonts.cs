@@ -112,7 +112,7 @@ public sealed class SfntFontFile
         for (int index = 0; index < cmapCount; index++)
         {
             int record = directory + 4 + 8 * index;
-            if (U16(data, record) == 3 && U16(data, record + 2) == 1) windowsOffsets.Add((int)Offset(data, record + 4));
+            if (U16(data, record) == 3 && U16(data, record + 2) == 1) windowsOffsets.Add(Offset(data, record + 4));
         }
         // Several (3,1) records pointing at the same subtable count as one; none, or several
         // distinct subtables, make the width mapping ambiguous.
@@ -278,7 +278,7 @@ public sealed class SfntFontFile
         for (int index = 0; index < count; index++)
         {
             int record = offset + 12 + index * 16;
-            Table table = new(Offset(data, record + 8), (int)Offset(data, record + 12), U32(data, record + 4));
+            Table table = new(Offset(data, record + 8), Offset(data, record + 12), U32(data, record + 4));
             Range(data, table.Offset, table.Length);
             // A duplicate tag would make table lookup ambiguous, so it is rejected rather than
             // overwritten.
